@@ -59,7 +59,7 @@ namespace SmtpImplNS
             {
                 this.smtpClient = new SmtpClient();
                 // The connection always uses STARTTLS.
-                this.smtpClient.ConnectAsync(host, port, SecureSocketOptions.StartTls).Wait();
+                this.smtpClient.Connect(host, port, SecureSocketOptions.StartTls);
                 if (this.smtpClient.IsConnected == false)
                 {
                     return -2;
@@ -95,7 +95,7 @@ namespace SmtpImplNS
                     // .Result blocks until the token arrives. The SASL user is the account name
                     // returned with the token, not the username argument.
                     var oauth2 = new SaslMechanismOAuth2(authResult.Result.Account.Username, authResult.Result.AccessToken);
-                    this.smtpClient.AuthenticateAsync(oauth2).Wait();
+                    this.smtpClient.Authenticate(oauth2);
                     if (this.smtpClient.IsAuthenticated == false)
                     {
                        return -3;
@@ -194,7 +194,7 @@ namespace SmtpImplNS
                 // Only an HTML part is built, with no plain-text alternative.
                 bodyBuilder.HtmlBody = body;
                 message.Body = bodyBuilder.ToMessageBody();
-                this.smtpClient.SendAsync(message).Wait();
+                this.smtpClient.Send(message);
             }
             catch (ArgumentNullException ex)
             {

@@ -92,8 +92,33 @@ namespace SendSmtpMailTests
         public void BadArgumentsAndMissingFileReturnTheirCodes()
         {
             // The exit code is the low byte of -1 and -25.
-            Assert.Equal(255, Run(null, "localhost", "2587", "user@example.com", "secret", "NULL", "NULL", "NULL"));
-            Assert.Equal(231, Send("user@example.com", "secret", "NULL", "NULL", Path.Combine(Root, "no-such-file.txt")));
+            Assert.Equal(256 - 1, Run(null, "localhost", "2587", "user@example.com", "secret", "NULL", "NULL", "NULL"));
+            Assert.Equal(256 - 25, Send("user@example.com", "secret", "NULL", "NULL", Path.Combine(Root, "no-such-file.txt")));
+        }
+
+        [Fact]
+        public void ConnectFailuresReturnTheirCodeAndWriteTheError()
+        {
+            string TagFile = WriteTagFile("from@example.com", "to@example.com", "Connect", "<p>x</p>");
+            Assert.Equal(256 - 15, Send("user@example.com", "wrong", "NULL", "NULL", TagFile));
+            Assert.Matches("^<PdmSmtpError>.*Invalid username or password.*</PdmSmtpError>$", File.ReadAllText(TagFile));
+
+            string NoStandInCert = Path.GetTempFileName();
+            Assert.Equal(256 - 11, Send("user@example.com", "secret", "NULL", "NULL", TagFile, NoStandInCert));
+
+            Assert.Equal(256 - 15, Send("user@example.com", "wrong", Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), TagFile));
+            Assert.Contains("AADSTS50126: Error validating credentials due to invalid username or password.", File.ReadAllText(TagFile));
+        }
+
+        [Fact]
+        public void SendFailuresReturnTheirCodeAndWriteTheError()
+        {
+            string TagFile = WriteTagFile("from@example.com", "someone@elsewhere.org", "Relay", "<p>x</p>");
+            Assert.Equal(256 - 23, Send("user@example.com", "secret", "NULL", "NULL", TagFile));
+            Assert.Matches("^<PdmSmtpError>.*Relaying denied.*</PdmSmtpError>$", File.ReadAllText(TagFile));
+
+            TagFile = WriteTagFile(null, "to@example.com", "No sender", "<p>x</p>");
+            Assert.Equal(256 - 16, Send("user@example.com", "secret", "NULL", "NULL", TagFile));
         }
 
         [Fact]

@@ -32,9 +32,11 @@ const smtp = new SMTPServer({
         const ok = auth.method === 'XOAUTH2'
             ? issuedTokens.get(auth.accessToken) === auth.username
             : auth.username === USER && auth.password === PASS;
+        if (!ok && auth.method === 'XOAUTH2') {
+            return callback(null, { data: { status: '401', schemes: 'bearer' } });
+        }
         if (!ok) {
-            return callback(auth.method === 'XOAUTH2' ? null : new Error('Invalid username or password'),
-                { data: { status: '401', schemes: 'bearer' } });
+            return callback(new Error('Invalid username or password'));
         }
         callback(null, { user: { name: auth.username, method: auth.method } });
     },

@@ -29,13 +29,11 @@ const smtp = new SMTPServer({
     ...tls,
     authMethods: ['PLAIN', 'LOGIN', 'XOAUTH2'],
     onAuth(auth, session, callback) {
-        const ok = auth.method === 'XOAUTH2'
-            ? issuedTokens.get(auth.accessToken) === auth.username
-            : auth.username === USER && auth.password === PASS;
-        if (!ok && auth.method === 'XOAUTH2') {
-            return callback(null, { data: { status: '401', schemes: 'bearer' } });
-        }
-        if (!ok) {
+        if (auth.method === 'XOAUTH2') {
+            if (issuedTokens.get(auth.accessToken) !== auth.username) {
+                return callback(null, { data: { status: '401', schemes: 'bearer' } });
+            }
+        } else if (auth.username !== USER || auth.password !== PASS) {
             return callback(new Error('Invalid username or password'));
         }
         callback(null, { user: { name: auth.username, method: auth.method } });

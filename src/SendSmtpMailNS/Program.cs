@@ -85,7 +85,8 @@ namespace SendSmtpMailNS
             //SMTP 서버 연결
             string ExMessage = "";
             SmtpImplNS.SmtpImpl SI = new SmtpImplNS.SmtpImpl();
-            Result = SI.ConnectMail(host, Int32.Parse(port), username, password, ClientID, TenantID, SmtpScope, ref ExMessage);
+            // A port that is not a number goes on as -1, which ConnectMail returns as out of range (-4).
+            Result = SI.ConnectMail(host, Int32.TryParse(port, out int PortNumber) ? PortNumber : -1, username, password, ClientID, TenantID, SmtpScope, ref ExMessage);
             if (Result < 0)
             {
                 // Replaces the whole file with only the error tag, so the mail fields are lost.

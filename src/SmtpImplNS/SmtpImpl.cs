@@ -91,10 +91,10 @@ namespace SmtpImplNS
                     string[] scopes = ExtractScope(SmtpScope);
                     // The username and password are exchanged for a token. The scopes are null
                     // when SmtpScope is empty.
-                    var authResult = publicClientApp.AcquireTokenByUsernamePassword(scopes, username, password).ExecuteAsync();
-                    // .Result blocks until the token arrives. The SASL user is the account name
-                    // returned with the token, not the username argument.
-                    var oauth2 = new SaslMechanismOAuth2(authResult.Result.Account.Username, authResult.Result.AccessToken);
+                    var authResult = publicClientApp.AcquireTokenByUsernamePassword(scopes, username, password).ExecuteAsync().GetAwaiter().GetResult();
+                    // GetResult blocks until the token arrives and throws MSAL's own exception. The SASL
+                    // user is the account name returned with the token, not the username argument.
+                    var oauth2 = new SaslMechanismOAuth2(authResult.Account.Username, authResult.AccessToken);
                     this.smtpClient.Authenticate(oauth2);
                     if (this.smtpClient.IsAuthenticated == false)
                     {

@@ -107,7 +107,7 @@ namespace SendSmtpMailTests
             Assert.Equal(256 - 11, Send("user@example.com", "secret", "NULL", "NULL", TagFile, NoStandInCert));
 
             Assert.Equal(256 - 15, Send("user@example.com", "wrong", Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), TagFile));
-            Assert.Contains("AADSTS50126: Error validating credentials due to invalid username or password.", File.ReadAllText(TagFile));
+            Assert.Matches("^<PdmSmtpError>AADSTS50126: Error validating credentials due to invalid username or password.</PdmSmtpError>$", File.ReadAllText(TagFile));
         }
 
         [Fact]
